@@ -135,7 +135,7 @@ namespace SW_CalvidorUpdate.Tests
 
             sql("INSERT INTO Configuracion VALUES ('Calvidor40', 'noexiste', @p0)", carpeta);
             var error = correr(Configuracion.listar()).Errores.Single();
-            Assert.Contains(error, File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + "LogUpdate.txt"));
+            Assert.Contains(error, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogUpdate.txt")));
             Assert.False(File.Exists(cmdLog));
         }
 
