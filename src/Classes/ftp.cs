@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
@@ -37,7 +38,7 @@ namespace SW_CalvidorUpdate.Classes
 
             foreach (var linea in lineas)
             {
-                var nombre = linea.Split(new[] { ' ' }, 9, System.StringSplitOptions.RemoveEmptyEntries)[8];
+                var nombre = linea.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries)[8];
                 if (linea.StartsWith("d"))
                 {
                     downloadDirectory(remoteDir + nombre + "/", localDir + nombre + @"\", user, pass);
