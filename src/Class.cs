@@ -144,7 +144,7 @@ namespace SW_CalvidorUpdate.Classes
 
                                     if (agModulo == "Calvidor40")
                                     {
-                                        ftp.downloadDirectory(item["Modulo"].ToString() + "/bat/", item["ruta"].ToString() + @"\", Datosftp.user, Datosftp.pass);
+                                        ftp.downloadDirectory(item["Modulo"].ToString() + "/bat/", item["ruta"].ToString() + @"\bat\", Datosftp.user, Datosftp.pass);
                                         string dllin = agPath + @"Lib";
                                         string dllin2 = @"copy /y " + '\u0022' + dllin + @"\*.*" + '\u0022' + " \"C:\\Windows\\" + syswordfolder + "\"";
                                         string batpath = agPath + @"bat\" + "registro40wx64.bat";
@@ -161,6 +161,7 @@ namespace SW_CalvidorUpdate.Classes
                                             Process process = new Process { StartInfo = startInfo };
                                             process.Start();
                                             process.WaitForExit();
+                                            process.Dispose();
                                             continue;
                                         }
                                         catch (Exception e)
@@ -192,6 +193,7 @@ namespace SW_CalvidorUpdate.Classes
                                             Process process = new Process { StartInfo = startInfo };
                                             process.Start();
                                             process.WaitForExit();
+                                            process.Dispose();
                                             continue;
                                         }
                                         catch (Exception e)
@@ -283,6 +285,7 @@ namespace SW_CalvidorUpdate.Classes
                                             Process process = new Process { StartInfo = startInfo };
                                             process.Start();
                                             process.WaitForExit();
+                                            process.Dispose();
                                             continue;
                                         }
                                         catch (Exception e)
@@ -315,6 +318,7 @@ namespace SW_CalvidorUpdate.Classes
                                                 Process process = new Process { StartInfo = startInfo };
                                                 process.Start();
                                                 process.WaitForExit();
+                                                process.Dispose();
                                                 continue;
                                             }
                                             catch (Exception e)

@@ -60,8 +60,8 @@ namespace SW_CalvidorUpdate.Tests
 
         static DataTable listarTer(string modulo)
         {
-            var b = new MySqlConnectionStringBuilder(cadena);
-            return ConfiguracionTer.listarTer(modulo, new DatosConexion(b.Server, b.Database, b.UserID, b.Password));
+            //usuario de tests/run con ; en la clave
+            return ConfiguracionTer.listarTer(modulo, new DatosConexion("localhost", "calvidor", "terminal", "ter;minal"));
         }
 
         [Fact]
@@ -77,7 +77,7 @@ namespace SW_CalvidorUpdate.Tests
 
             Assert.Equal("v2", File.ReadAllText(carpeta + "/c40/Calvidor40.exe"));
             Assert.Equal("lib", File.ReadAllText(carpeta + "/c40/Lib/uno.dll"));
-            Assert.Equal("bat", File.ReadAllText(carpeta + "/c40/registro40wx64.bat"));
+            Assert.Equal("bat", File.ReadAllText(carpeta + "/c40/bat/registro40wx64.bat"));
             Assert.Equal("v7", File.ReadAllText(carpeta + "/c30/Calvidor.dll"));
             //Mono quita las comillas y las \ fuera de ellas de la linea que recibe cmd.exe
             var comandos = File.ReadAllText(cmdLog);

@@ -11,7 +11,7 @@ namespace SW_CalvidorUpdate.Classes
         {
             try
             {
-                var conexion = "Server=" + con.servidor + ";Database=" + con.db + ";User ID=" + con.usu + ";Password=" + con.clave;
+                var conexion = new MySqlConnectionStringBuilder { Server = con.servidor, Database = con.db, UserID = con.usu, Password = con.clave }.ConnectionString;
                 var adaptador = new MySqlDataAdapter("SELECT Modulo, ruta FROM ConfiguracionTer WHERE Modulo = @Modulo", conexion);
                 adaptador.SelectCommand.Parameters.AddWithValue("@Modulo", modulo);
                 var tabla = new DataTable();
