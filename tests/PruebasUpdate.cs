@@ -60,8 +60,9 @@ namespace SW_CalvidorUpdate.Tests
 
         static DataTable listarTer(string modulo)
         {
+            var b = new MySqlConnectionStringBuilder(cadena);
             //usuario de tests/run con ; en la clave
-            return ConfiguracionTer.listarTer(modulo, new DatosConexion("localhost", "calvidor", "terminal", "ter;minal"));
+            return ConfiguracionTer.listarTer(modulo, new DatosConexion(b.Server, b.Database, "terminal", "ter;minal"));
         }
 
         [Fact]
