@@ -136,7 +136,7 @@ namespace SW_CalvidorUpdate.Classes
                                     agPath = item["ruta"].ToString() + @"\";
                                     string syswordfolder = "System32";
 
-                                    if (Directory.Exists(@"C:\Windows\SysWOW64") == true)
+                                    if (Directory.Exists(@"C:\Windows\SysWOW64"))
                                     {
                                         syswordfolder = "SysWOW64";
                                     }
@@ -146,14 +146,14 @@ namespace SW_CalvidorUpdate.Classes
                                     {
                                         ftp.downloadDirectory(item["Modulo"].ToString() + "/bat/", item["ruta"].ToString() + @"\bat\", Datosftp.user, Datosftp.pass);
                                         string dllin = agPath + @"Lib";
-                                        string dllin2 = @"copy /y " + '\u0022' + dllin + @"\*.*" + '\u0022' + " \"C:\\Windows\\" + syswordfolder + "\"";
-                                        string batpath = agPath + @"bat\" + "registro40wx64.bat";
+                                        string dllin2 = "copy /y \"" + dllin + "\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string batpath = agPath + @"bat\registro40wx64.bat";
                                         var startInfo = new ProcessStartInfo()
                                         {
                                             CreateNoWindow = false,
                                             FileName = "cmd.exe",
                                             Verb = "runas",
-                                            Arguments = @"/C " + dllin2 + " & \"" + batpath + '\u0022'
+                                            Arguments = @"/C " + dllin2 + " & \"" + batpath + "\""
                                         };
 
                                         try
@@ -178,7 +178,7 @@ namespace SW_CalvidorUpdate.Classes
 
 
                                         string dllin = agPath;
-                                        string dllin2 = @"copy /y " + '\u0022' + dllin + @"*.dll" + '\u0022' + " \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string dllin2 = "copy /y \"" + dllin + "*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
                                         string dllin3 = @"regsvr32 c:\windows\" + syswordfolder + "\\Calvidor.dll";
                                         var startInfo = new ProcessStartInfo()
                                         {
@@ -257,7 +257,7 @@ namespace SW_CalvidorUpdate.Classes
 
                                     string syswordfolder = "System32";
                                     string sysOrig = agPath;
-                                    if (Directory.Exists(@"C:\Windows\SysWOW64") == true)
+                                    if (Directory.Exists(@"C:\Windows\SysWOW64"))
                                     {
                                         syswordfolder = "SysWOW64";
                                     }
@@ -270,14 +270,14 @@ namespace SW_CalvidorUpdate.Classes
                                         sysOrig = agPath + @"\Lib";
 
                                         string dllin = sysOrig;
-                                        string dllin2 = @"copy /y " + '\u0022' + dllin + @"\*.*" + '\u0022' + " \"C:\\Windows\\" + syswordfolder + "\"";
-                                        string batpath = agPath + @"\bat\" + "registro40wx64.bat";
+                                        string dllin2 = "copy /y \"" + dllin + "\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string batpath = agPath + @"\bat\registro40wx64.bat";
                                         var startInfo = new ProcessStartInfo()
                                         {
                                             CreateNoWindow = false,
                                             FileName = "cmd.exe",
                                             Verb = "runas",
-                                            Arguments = @"/C " + dllin2 + " & \"" + batpath + '\u0022'
+                                            Arguments = @"/C " + dllin2 + " & \"" + batpath + "\""
                                         };
 
                                         try
@@ -303,7 +303,7 @@ namespace SW_CalvidorUpdate.Classes
 
                                             copyfiles(item["ruta"].ToString(), agPath);
                                             string dllin = sysOrig;
-                                            string dllin2 = @"copy /y " + '\u0022' + dllin + @"\*.dll" + '\u0022' + " \"C:\\Windows\\" + syswordfolder + "\"";
+                                            string dllin2 = "copy /y \"" + dllin + "\\*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
                                             string dllin3 = @"regsvr32 c:\windows\" + syswordfolder + "\\Calvidor.dll";
                                             var startInfo = new ProcessStartInfo()
                                             {
@@ -400,7 +400,7 @@ namespace SW_CalvidorUpdate.Classes
                     File.Delete(pathold);
                 }
 
-                if (File.Exists(path) == true)
+                if (File.Exists(path))
                 {
                     var fileinfo = new FileInfo(path);
 
