@@ -145,8 +145,7 @@ namespace SW_CalvidorUpdate.Classes
                                     if (agModulo == "Calvidor40")
                                     {
                                         ftp.downloadDirectory(item["Modulo"].ToString() + "/bat/", item["ruta"].ToString() + @"\bat\", Datosftp.user, Datosftp.pass);
-                                        string dllin = agPath + @"Lib";
-                                        string dllin2 = "copy /y \"" + dllin + "\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string dllin2 = "copy /y \"" + agPath + "Lib\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
                                         string batpath = agPath + @"bat\registro40wx64.bat";
                                         var startInfo = new ProcessStartInfo()
                                         {
@@ -177,8 +176,7 @@ namespace SW_CalvidorUpdate.Classes
                                     {
 
 
-                                        string dllin = agPath;
-                                        string dllin2 = "copy /y \"" + dllin + "*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string dllin2 = "copy /y \"" + agPath + "*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
                                         string dllin3 = @"regsvr32 c:\windows\" + syswordfolder + "\\Calvidor.dll";
                                         var startInfo = new ProcessStartInfo()
                                         {
@@ -269,8 +267,7 @@ namespace SW_CalvidorUpdate.Classes
                                         copyfiles(item["ruta"].ToString(), agPath);
                                         sysOrig = agPath + @"\Lib";
 
-                                        string dllin = sysOrig;
-                                        string dllin2 = "copy /y \"" + dllin + "\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string dllin2 = "copy /y \"" + sysOrig + "\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
                                         string batpath = agPath + @"\bat\registro40wx64.bat";
                                         var startInfo = new ProcessStartInfo()
                                         {
@@ -302,8 +299,7 @@ namespace SW_CalvidorUpdate.Classes
                                         {
 
                                             copyfiles(item["ruta"].ToString(), agPath);
-                                            string dllin = sysOrig;
-                                            string dllin2 = "copy /y \"" + dllin + "\\*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                            string dllin2 = "copy /y \"" + sysOrig + "\\*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
                                             string dllin3 = @"regsvr32 c:\windows\" + syswordfolder + "\\Calvidor.dll";
                                             var startInfo = new ProcessStartInfo()
                                             {
@@ -406,8 +402,7 @@ namespace SW_CalvidorUpdate.Classes
 
                     if (IsFileinUse(fileinfo))
                     {
-                        string path2 = Path.Combine(agPathDestino, Path.GetFileNameWithoutExtension(newPath) + "old" + Path.GetExtension(newPath));
-                        File.Move(Path.Combine(agPathDestino, Path.GetFileName(newPath)), path2);
+                        File.Move(path, pathold);
                         File.Copy(newPath, path, true);
                     }
                     else
