@@ -134,25 +134,25 @@ namespace SW_CalvidorUpdate.Classes
                                 {
                                     agModulo = item["Modulo"].ToString();
                                     agPath = item["ruta"].ToString() + @"\";
-                                    string syswordfolder = "System32";
+                                    string carpetaSistema = "System32";
 
                                     if (Directory.Exists(@"C:\Windows\SysWOW64"))
                                     {
-                                        syswordfolder = "SysWOW64";
+                                        carpetaSistema = "SysWOW64";
                                     }
 
 
                                     if (agModulo == "Calvidor40")
                                     {
                                         ftp.downloadDirectory(item["Modulo"].ToString() + "/bat/", item["ruta"].ToString() + @"\bat\", Datosftp.user, Datosftp.pass);
-                                        string dllin2 = "copy /y \"" + agPath + "Lib\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string copiarDll = "copy /y \"" + agPath + "Lib\\*.*\" \"C:\\Windows\\" + carpetaSistema + "\"";
                                         string batpath = agPath + @"bat\registro40wx64.bat";
                                         var startInfo = new ProcessStartInfo()
                                         {
                                             CreateNoWindow = false,
                                             FileName = "cmd.exe",
                                             Verb = "runas",
-                                            Arguments = @"/C " + dllin2 + " & \"" + batpath + "\""
+                                            Arguments = @"/C " + copiarDll + " & \"" + batpath + "\""
                                         };
 
                                         try
@@ -176,14 +176,14 @@ namespace SW_CalvidorUpdate.Classes
                                     {
 
 
-                                        string dllin2 = "copy /y \"" + agPath + "*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
-                                        string dllin3 = @"regsvr32 c:\windows\" + syswordfolder + "\\Calvidor.dll";
+                                        string copiarDll = "copy /y \"" + agPath + "*.dll\" \"C:\\Windows\\" + carpetaSistema + "\"";
+                                        string registrarDll = @"regsvr32 c:\windows\" + carpetaSistema + "\\Calvidor.dll";
                                         var startInfo = new ProcessStartInfo()
                                         {
                                             CreateNoWindow = false,
                                             FileName = "cmd.exe",
                                             Verb = "runas",
-                                            Arguments = @"/C " + dllin2 + " & " + dllin3
+                                            Arguments = @"/C " + copiarDll + " & " + registrarDll
                                         };
 
                                         try
@@ -253,11 +253,11 @@ namespace SW_CalvidorUpdate.Classes
                                 try
                                 {
 
-                                    string syswordfolder = "System32";
+                                    string carpetaSistema = "System32";
                                     string sysOrig = agPath;
                                     if (Directory.Exists(@"C:\Windows\SysWOW64"))
                                     {
-                                        syswordfolder = "SysWOW64";
+                                        carpetaSistema = "SysWOW64";
                                     }
 
 
@@ -267,14 +267,14 @@ namespace SW_CalvidorUpdate.Classes
                                         copyfiles(item["ruta"].ToString(), agPath);
                                         sysOrig = agPath + @"\Lib";
 
-                                        string dllin2 = "copy /y \"" + sysOrig + "\\*.*\" \"C:\\Windows\\" + syswordfolder + "\"";
+                                        string copiarDll = "copy /y \"" + sysOrig + "\\*.*\" \"C:\\Windows\\" + carpetaSistema + "\"";
                                         string batpath = agPath + @"\bat\registro40wx64.bat";
                                         var startInfo = new ProcessStartInfo()
                                         {
                                             CreateNoWindow = false,
                                             FileName = "cmd.exe",
                                             Verb = "runas",
-                                            Arguments = @"/C " + dllin2 + " & \"" + batpath + "\""
+                                            Arguments = @"/C " + copiarDll + " & \"" + batpath + "\""
                                         };
 
                                         try
@@ -299,14 +299,14 @@ namespace SW_CalvidorUpdate.Classes
                                         {
 
                                             copyfiles(item["ruta"].ToString(), agPath);
-                                            string dllin2 = "copy /y \"" + sysOrig + "\\*.dll\" \"C:\\Windows\\" + syswordfolder + "\"";
-                                            string dllin3 = @"regsvr32 c:\windows\" + syswordfolder + "\\Calvidor.dll";
+                                            string copiarDll = "copy /y \"" + sysOrig + "\\*.dll\" \"C:\\Windows\\" + carpetaSistema + "\"";
+                                            string registrarDll = @"regsvr32 c:\windows\" + carpetaSistema + "\\Calvidor.dll";
                                             var startInfo = new ProcessStartInfo()
                                             {
                                                 CreateNoWindow = false,
                                                 FileName = "cmd.exe",
                                                 Verb = "runas",
-                                                Arguments = @"/C " + dllin2 + " & " + dllin3
+                                                Arguments = @"/C " + copiarDll + " & " + registrarDll
                                             };
 
                                             try
